@@ -50,9 +50,11 @@ namespace Ini
 
         public void IniWriteValue(string Section, string Key, string Value)
         {
-            // Writes to the path modelName itself, not to the NetworkDevices folder that
-            // IniReadValue searches.
-            WritePrivateProfileString(Section, Key, Value, modelName);
+            // Writes to the file that IniReadValue reads, or to the path modelName itself when
+            // the NetworkDevices folder holds no *.ini file.
+            string filePath = modelName;
+            EnumerateFiles(modelName, ref filePath);
+            WritePrivateProfileString(Section, Key, Value, filePath);
         }
 
         public string IniReadValue(string Section, string Key)
@@ -429,14 +431,14 @@ namespace PSDrTelemetryWatch
                 if (doc.HasChildNodes)
                 {
                     // Each field is tried first under the 2009 root namespace, then under the 2007
-                    // one. The fallback runs only when the first lookup found a node with empty
-                    // text. When no node is found, the value stays "unknown".
+                    // one. The fallback runs when the first lookup finds no node or empty text.
+                    // When neither finds a node, the value stays "unknown".
                     XmlNode node = doc.SelectSingleNode("/prdcfgdyn2:ProductConfigDyn/prdcfgdyn:ProductInformation/dd:MakeAndModelBase", xmlNsMgr);
                     if (node != null)
                     {
                         value = node.InnerText;
                     }
-                    if (string.IsNullOrEmpty(value))
+                    if (node == null || string.IsNullOrEmpty(value))
                     {
                         node = doc.SelectSingleNode("/prdcfgdyn:ProductConfigDyn/prdcfgdyn:ProductInformation/dd:MakeAndModelBase", xmlNsMgr);
                         if (node != null)
@@ -452,7 +454,7 @@ namespace PSDrTelemetryWatch
                     {
                         value = node.InnerText;
                     }
-                    if (string.IsNullOrEmpty(value))
+                    if (node == null || string.IsNullOrEmpty(value))
                     {
                         node = doc.SelectSingleNode("/prdcfgdyn:ProductConfigDyn/prdcfgdyn:ProductInformation/dd:ProductNumber", xmlNsMgr);
                         if (node != null)
@@ -468,7 +470,7 @@ namespace PSDrTelemetryWatch
                     {
                         value = node.InnerText;
                     }
-                    if (string.IsNullOrEmpty(value))
+                    if (node == null || string.IsNullOrEmpty(value))
                     {
                         node = doc.SelectSingleNode("/prdcfgdyn:ProductConfigDyn/prdcfgdyn:ProductInformation/dd:Version/dd:Revision", xmlNsMgr);
                         if (node != null)
@@ -554,7 +556,7 @@ namespace PSDrTelemetryWatch
                 // Any exception, including a DNS failure, an HTTP error or a timeout, counts as no
                 // connection.
                 using (WebClient webClient = new WebClient())
-                using (webClient.OpenRead("http://www1.printvendor.example/"))
+                using (webClient.OpenRead(System.Configuration.ConfigurationManager.AppSettings["ConnectivityCheckUrl"]))
                     return true;
             }
             catch
