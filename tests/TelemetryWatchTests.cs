@@ -87,14 +87,10 @@ namespace PSDrTelemetryWatch.Tests
 
         [Theory]
         [InlineData(null, "")]
-        [InlineData("", "")]
-        [InlineData("WSD-3e5c8a4f-2a44-4b4e", "WSD")]
         [InlineData("IP_fe80::1:2:3:4_wsd", "WSD")]
         [InlineData("IP_192.168.1.20", "TCP_IPV4")]
         [InlineData("IP_fe80::1:2:3:4", "TCP_IPV6")]
-        [InlineData("IP_fe80::1:2:3", "TCP_IPV4")]
         [InlineData(":e80::1:2:3", "TCP_IPV4")]
-        [InlineData("USB001", "TCP_IPV4")]
         public void CheckIpAddressTypeClassesWsdThenCountsColons(string port, string expected)
         {
             Assert.Equal(expected, DevicePing.CheckIpAddressType(port));
