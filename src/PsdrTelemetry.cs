@@ -47,6 +47,9 @@ namespace Ini
         [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
         private static extern IntPtr FindFirstFile(string pFileName, ref PSDrTelemetryWatch.WIN32_FIND_DATA pFindFileData);
 
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool FindClose(IntPtr hFindFile);
+
 
         public void IniWriteValue(string Section, string Key, string Value)
         {
@@ -66,7 +69,6 @@ namespace Ini
 
             // The value is read from the first *.ini file that FindFirstFile returns under the
             // folder for this model. When no file is found, the method returns an empty string.
-            // The search handle is not closed here.
             bool fileFound = EnumerateFiles(modelName, ref filePath);
             if (fileFound)
             {
@@ -86,6 +88,7 @@ namespace Ini
                 return false;
             }
             filePath = String.Format(@"C:\ProgramData\HP\{0}\NetworkDevices\{1}", modelName, output.cFileName);
+            FindClose(intSearchHandler);
             return true;
         }
 
@@ -148,9 +151,9 @@ namespace PSDrTelemetryWatch
                     }
 
                     // The match is by substring of the cleaned name, or by an equal queue instance
-                    // ID. Several queues can match one cached device, so each match appends
-                    // another line, and the last match becomes deviceToUpdate.
-                    if (periodicTelReqDeviceName.Contains(HpDeviceNameFromAutoTracker) || cachedQueueInstanceId == deviceQueueInstanceId)
+                    // ID when the cached entry has one. Several queues can match one cached device,
+                    // so each match appends another line, and the last match becomes deviceToUpdate.
+                    if (periodicTelReqDeviceName.Contains(HpDeviceNameFromAutoTracker) || (cachedQueueInstanceId != null && cachedQueueInstanceId == deviceQueueInstanceId))
                     {
                         deviceToUpdate = device;
                         PrintQueue port = printQueueCollection.Where(x => x.Name == device.FriendlyName).FirstOrDefault();
@@ -700,6 +703,7 @@ namespace PSDrTelemetryWatch
             if (subkey != null)
             {
                 value = subkey.GetValue(keyName);
+                subkey.Close();
             }
             return value;
         }

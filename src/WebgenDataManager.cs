@@ -55,6 +55,9 @@ namespace PSDrTelemetryWatch
             }
             catch (Exception)
             {
+                // A failed post drops this device's data too, so the next device's Add calls do
+                // not meet its keys.
+                ClearData();
             }
         }
 

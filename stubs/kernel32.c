@@ -1,8 +1,8 @@
-/* Stand-in for the three functions of Windows' kernel32 that Ini.IniFile calls, built into
- * libkernel32.so where Windows is not: GetPrivateProfileString, WritePrivateProfileString and
- * FindFirstFile, with single-byte strings. A Windows path's drive ("C:") is mapped to the folder
- * that the environment variable KERNEL32_DRIVE_ROOT names, the root folder when it is unset, and
- * its backslashes to slashes. */
+/* Stand-in for the four functions of Windows' kernel32 that Ini.IniFile calls, built into
+ * libkernel32.so where Windows is not: GetPrivateProfileString, WritePrivateProfileString,
+ * FindFirstFile and FindClose, with single-byte strings. A Windows path's drive ("C:") is mapped
+ * to the folder that the environment variable KERNEL32_DRIVE_ROOT names, the root folder when it
+ * is unset, and its backslashes to slashes. */
 #define _GNU_SOURCE
 #include <ctype.h>
 #include <dirent.h>
@@ -211,4 +211,9 @@ void *FindFirstFile(const char *pattern, WIN32_FIND_DATAA *data)
     free(first);
     free(path);
     return dir ? (void *)dir : (void *)(intptr_t)-1;
+}
+
+int FindClose(void *handle)
+{
+    return closedir((DIR *)handle) == 0;
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -39,6 +40,23 @@ namespace PSDrTelemetryWatch.Tests
                 }
                 Assert.Equal(13, WebgenDataManager._ledmDict.Count);
             }
+        }
+
+        [Fact]
+        public void PostDataToPeptoPostsTheNextDeviceAfterAFailedPost()
+        {
+            string posts = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "telemetry-posts.jsonl");
+            WebgenDataManager.ClearData();
+            Directory.CreateDirectory(posts);
+            WebgenDataManager.TelemetryDataString.Append("first device");
+            WebgenDataManager.PostDataToPepto();
+            Directory.Delete(posts);
+
+            WebgenDataManager.TelemetryDataString.Append("second device");
+            WebgenDataManager.PostDataToPepto();
+
+            Assert.Contains("\"" + Constants.QUESTION8 + "\":\"second device\"}", File.ReadAllText(posts));
+            File.Delete(posts);
         }
     }
 }
