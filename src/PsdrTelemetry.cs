@@ -207,7 +207,7 @@ namespace PSDrTelemetryWatch
             patchAppliedDevices = RegistryReader.GetPatchAppliedDevices();
             foreach (TelemetryData obj in patchAppliedDevices)
             {
-                DateTime updateTime = Convert.ToDateTime(obj.LastUpdatedTime);
+                DateTime updateTime = obj.LastUpdatedTime;
                 // Entries whose stored time is DateTime.MinValue are never due and never counted.
                 // They stay in the list until the three-send removal, which they never reach.
                 if (updateTime == DateTime.MinValue)
@@ -257,7 +257,7 @@ namespace PSDrTelemetryWatch
             {
                 foreach (TelemetryData obj in PatchAppliedDevices.Where(x => x.DeviceName.Contains(FriendlyName)))
                 {
-                    DateTime updateTime = Convert.ToDateTime(obj.LastUpdatedTime);
+                    DateTime updateTime = obj.LastUpdatedTime;
                     if (updateTime == DateTime.MinValue)
                     {
                         continue;
@@ -314,7 +314,7 @@ namespace PSDrTelemetryWatch
         {
             foreach (TelemetryData obj in PatchAppliedDevices)
             {
-                DateTime updateTime = Convert.ToDateTime(obj.LastUpdatedTime);
+                DateTime updateTime = obj.LastUpdatedTime;
                 if (updateTime == DateTime.MinValue)
                 {
                     continue;
@@ -362,8 +362,7 @@ namespace PSDrTelemetryWatch
         {
             // Enumeration errors are written to the console and swallowed. The returned property
             // then keeps whatever value it held before, which is null on the first call.
-            IHPDeviceEnumerator hpDeviceEnumerator = (IHPDeviceEnumerator)new HPDeviceEnumeratorClass();
-            _IHPDeviceEnumeratorEvents_Event Event = (_IHPDeviceEnumeratorEvents_Event)hpDeviceEnumerator;
+            IHPDeviceEnumerator hpDeviceEnumerator = new HPDeviceEnumeratorClass();
             try
             {
                 DeviceCollection = hpDeviceEnumerator.StartEnumeration();
@@ -391,20 +390,20 @@ namespace PSDrTelemetryWatch
                 // SHA1 key. Dictionary.Add throws on a duplicate key, and the catch then skips the
                 // rest. So when this runs a second time in one process with the same dictionary,
                 // nothing after the first repeated key is added.
-                _hardwareDiagnose.GetAdvancedPrinterData((object)device, AdvInfoActionType.AdvInfoActionAll);
+                _hardwareDiagnose.GetAdvancedPrinterData(device, AdvInfoActionType.AdvInfoActionAll);
                 // reponse is reused for each document, so each dictionary entry gets the text of
                 // the call just made.
-                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductConfigDyn.xml", (object)device, out reponse);
+                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductConfigDyn.xml", device, out reponse);
                 ParseProductInfo(reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productconfigdyn", reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productconfigdyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductUsageDyn.xml", (object)device, out reponse);
+                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductUsageDyn.xml", device, out reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productusagedyn", reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productusagedyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ConsumableConfigDyn.xml", (object)device, out reponse);
+                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ConsumableConfigDyn.xml", device, out reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_consumableconfigdyn", reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_consumableconfigdyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductLogsDyn.xml", (object)device, out reponse);
+                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductLogsDyn.xml", device, out reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productlogsdyn", reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productlogsdyn_sha1", SHA1Encryption(reponse));
             }
@@ -509,7 +508,7 @@ namespace PSDrTelemetryWatch
                             // the 20-byte SHA1 digest.
                             Result.Append(value.ToString("X2"));
                         }
-                        SHA1OutputResult = Convert.ToString(Result);
+                        SHA1OutputResult = Result.ToString();
                     }
                 }
             }
@@ -611,7 +610,7 @@ namespace PSDrTelemetryWatch
                     // A null deserialize result, which happens with the JSON literal null, would
                     // be returned as is. Any parse error is swallowed, and the empty list is
                     // returned instead.
-                    list = JsonConvert.DeserializeObject<List<TelemetryData>>((string)GetRegValue(Registry.LocalMachine, Constants.REGPATH_NAME, Constants.PSDr_TELEMETRY_PATCH_APPLIED_DEVICES));
+                    list = JsonConvert.DeserializeObject<List<TelemetryData>>((string)regobj);
                 }
             }
             catch (Exception ex)
@@ -638,7 +637,7 @@ namespace PSDrTelemetryWatch
             string osString = string.Empty;
             try
             {
-                osString = Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ReleaseId", "").ToString();
+                osString = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ReleaseId", "").ToString();
             }
             catch (Exception ex)
             {
@@ -686,7 +685,7 @@ namespace PSDrTelemetryWatch
         public static void SetPatchAppliedDevices(List<TelemetryData> deviceData)
         {
             string jsonString = JsonConvert.SerializeObject(deviceData);
-            SetRegistryValue(Registry.LocalMachine, Constants.REGPATH_NAME, Constants.PSDr_TELEMETRY_PATCH_APPLIED_DEVICES, jsonString, Microsoft.Win32.RegistryValueKind.String);
+            SetRegistryValue(Registry.LocalMachine, Constants.REGPATH_NAME, Constants.PSDr_TELEMETRY_PATCH_APPLIED_DEVICES, jsonString, RegistryValueKind.String);
         }
 
         private static RegistryKey CheckForRegistrySubKey(RegistryKey key, string subKey)

@@ -57,11 +57,7 @@ namespace HPDiagnosticCoreLib
         DeviceCollection StartEnumeration();
     }
 
-    public interface _IHPDeviceEnumeratorEvents_Event
-    {
-    }
-
-    public class HPDeviceEnumeratorClass : IHPDeviceEnumerator, _IHPDeviceEnumeratorEvents_Event
+    public class HPDeviceEnumeratorClass : IHPDeviceEnumerator
     {
         public DeviceCollection StartEnumeration()
         {
