@@ -393,17 +393,17 @@ namespace PSDrTelemetryWatch
                 _hardwareDiagnose.GetAdvancedPrinterData(device, AdvInfoActionType.AdvInfoActionAll);
                 // reponse is reused for each document, so each dictionary entry gets the text of
                 // the call just made.
-                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductConfigDyn.xml", device, out reponse);
+                _hardwareDiagnose.GetDeviceXml(Constants.ProdConfigXmlPath, device, out reponse);
                 ParseProductInfo(reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productconfigdyn", reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productconfigdyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductUsageDyn.xml", device, out reponse);
+                _hardwareDiagnose.GetDeviceXml(Constants.ProdUsageXmlPath, device, out reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productusagedyn", reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productusagedyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ConsumableConfigDyn.xml", device, out reponse);
+                _hardwareDiagnose.GetDeviceXml(Constants.ConsumableConfigXmlPath, device, out reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_consumableconfigdyn", reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_consumableconfigdyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml("/DevMgmt/ProductLogsDyn.xml", device, out reponse);
+                _hardwareDiagnose.GetDeviceXml(Constants.ProdLogXmlPath, device, out reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productlogsdyn", reponse);
                 WebgenDataManager._ledmDict.Add("dev_ledm_productlogsdyn_sha1", SHA1Encryption(reponse));
             }
