@@ -156,9 +156,9 @@ namespace PSDrTelemetryWatch
                     if (periodicTelReqDeviceName.Contains(HpDeviceNameFromAutoTracker) || (cachedQueueInstanceId != null && cachedQueueInstanceId == deviceQueueInstanceId))
                     {
                         deviceToUpdate = device;
-                        PrintQueue port = printQueueCollection.Where(x => x.Name == device.FriendlyName).FirstOrDefault();
+                        PrintQueue printQueue = printQueueCollection.Where(x => x.Name == device.FriendlyName).FirstOrDefault();
                         string HPdeviceFriendlyName = !string.IsNullOrEmpty(device.ModelName) ? device.ModelName : device.FriendlyName;
-                        string deviceportName = port != null ? port.QueuePort.Name : device.Port;
+                        string deviceportName = printQueue != null ? printQueue.QueuePort.Name : device.Port;
                         string containerID = !string.IsNullOrEmpty(device.ContainerID) ? device.ContainerID : RegistryReader.GetContainerId(deviceQueueInstanceId);
                         string hardwareID = !string.IsNullOrEmpty(device.HardwareID) ? device.HardwareID : RegistryReader.GetHardWareId(HpDeviceNameFromAutoTracker);
                         string typeOfIpAddress = DevicePing.CheckIpAddressType(deviceportName);
@@ -379,7 +379,7 @@ namespace PSDrTelemetryWatch
         private static IHardwareDiagnosticCore _hardwareDiagnose;
         public static void AddDeviceData(IDevice device)
         {
-            String reponse = string.Empty;
+            String response = string.Empty;
             if (_hardwareDiagnose == null)
             {
                 _hardwareDiagnose = new CoHardwareDiagnosticCoreClass();
@@ -391,21 +391,21 @@ namespace PSDrTelemetryWatch
                 // rest. So when this runs a second time in one process with the same dictionary,
                 // nothing after the first repeated key is added.
                 _hardwareDiagnose.GetAdvancedPrinterData(device, AdvInfoActionType.AdvInfoActionAll);
-                // reponse is reused for each document, so each dictionary entry gets the text of
+                // response is reused for each document, so each dictionary entry gets the text of
                 // the call just made.
-                _hardwareDiagnose.GetDeviceXml(Constants.ProdConfigXmlPath, device, out reponse);
-                ParseProductInfo(reponse);
-                WebgenDataManager._ledmDict.Add("dev_ledm_productconfigdyn", reponse);
-                WebgenDataManager._ledmDict.Add("dev_ledm_productconfigdyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml(Constants.ProdUsageXmlPath, device, out reponse);
-                WebgenDataManager._ledmDict.Add("dev_ledm_productusagedyn", reponse);
-                WebgenDataManager._ledmDict.Add("dev_ledm_productusagedyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml(Constants.ConsumableConfigXmlPath, device, out reponse);
-                WebgenDataManager._ledmDict.Add("dev_ledm_consumableconfigdyn", reponse);
-                WebgenDataManager._ledmDict.Add("dev_ledm_consumableconfigdyn_sha1", SHA1Encryption(reponse));
-                _hardwareDiagnose.GetDeviceXml(Constants.ProdLogXmlPath, device, out reponse);
-                WebgenDataManager._ledmDict.Add("dev_ledm_productlogsdyn", reponse);
-                WebgenDataManager._ledmDict.Add("dev_ledm_productlogsdyn_sha1", SHA1Encryption(reponse));
+                _hardwareDiagnose.GetDeviceXml(Constants.ProdConfigXmlPath, device, out response);
+                ParseProductInfo(response);
+                WebgenDataManager._ledmDict.Add("dev_ledm_productconfigdyn", response);
+                WebgenDataManager._ledmDict.Add("dev_ledm_productconfigdyn_sha1", SHA1Encryption(response));
+                _hardwareDiagnose.GetDeviceXml(Constants.ProdUsageXmlPath, device, out response);
+                WebgenDataManager._ledmDict.Add("dev_ledm_productusagedyn", response);
+                WebgenDataManager._ledmDict.Add("dev_ledm_productusagedyn_sha1", SHA1Encryption(response));
+                _hardwareDiagnose.GetDeviceXml(Constants.ConsumableConfigXmlPath, device, out response);
+                WebgenDataManager._ledmDict.Add("dev_ledm_consumableconfigdyn", response);
+                WebgenDataManager._ledmDict.Add("dev_ledm_consumableconfigdyn_sha1", SHA1Encryption(response));
+                _hardwareDiagnose.GetDeviceXml(Constants.ProdLogXmlPath, device, out response);
+                WebgenDataManager._ledmDict.Add("dev_ledm_productlogsdyn", response);
+                WebgenDataManager._ledmDict.Add("dev_ledm_productlogsdyn_sha1", SHA1Encryption(response));
             }
             catch (Exception ex)
             {
@@ -413,7 +413,7 @@ namespace PSDrTelemetryWatch
             }
         }
 
-        private static void ParseProductInfo(string productconfigd)
+        private static void ParseProductInfo(string productConfigXml)
         {
             try
             {
@@ -421,7 +421,7 @@ namespace PSDrTelemetryWatch
                 XmlDocument doc = new XmlDocument();
                 // A null resolver stops the loaded XML from pulling in external entities or DTDs.
                 doc.XmlResolver = null;
-                doc.LoadXml(productconfigd);
+                doc.LoadXml(productConfigXml);
                 // These fixed entries are added before any field is parsed. If the document fails
                 // to load, nothing from this method is added.
                 WebgenDataManager._ledmDict.Add("schema", "dev_detail_ledm/1.1.0");
@@ -712,8 +712,8 @@ namespace PSDrTelemetryWatch
         {
             try
             {
-                RegistryKey rkUninstall = CheckForRegistrySubKey(key, subkey);
-                if (rkUninstall == null)
+                RegistryKey regKey = CheckForRegistrySubKey(key, subkey);
+                if (regKey == null)
                 {
                     // The default value kind is DWord, so callers that store strings must pass the
                     // kind explicitly.
@@ -721,7 +721,7 @@ namespace PSDrTelemetryWatch
                 }
                 else
                 {
-                    rkUninstall.SetValue(keyname, value, RegVal);
+                    regKey.SetValue(keyname, value, RegVal);
                 }
             }
             catch (Exception ex)
@@ -738,10 +738,10 @@ namespace PSDrTelemetryWatch
             bool result = false;
             try
             {
-                RegistryKey rkUninstall = CheckForRegistrySubKey(key, subkey);
-                if (rkUninstall != null)
+                RegistryKey regKey = CheckForRegistrySubKey(key, subkey);
+                if (regKey != null)
                 {
-                    rkUninstall.DeleteValue(keyname);
+                    regKey.DeleteValue(keyname);
                     result = true;
                 }
             }
@@ -757,16 +757,16 @@ namespace PSDrTelemetryWatch
             // Opened read-only. A missing key gives null, and the loop then throws.
             RegistryKey registry = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers");
             int no_of_icons_found = 0;
-            String prefinedName;
-            string printerNames = GetNameOnlyFromPrinterName(friendlyName);
+            String queueNameOnly;
+            string printerNameOnly = GetNameOnlyFromPrinterName(friendlyName);
 
 
             // The match works in both directions, so a short cached name also matches longer queue
             // names. An empty cleaned name matches every key.
             foreach (String name in registry.GetSubKeyNames())
             {
-                prefinedName = GetNameOnlyFromPrinterName(name);
-                if (prefinedName.Contains(printerNames) || printerNames.Contains(prefinedName))
+                queueNameOnly = GetNameOnlyFromPrinterName(name);
+                if (queueNameOnly.Contains(printerNameOnly) || printerNameOnly.Contains(queueNameOnly))
                 {
                     no_of_icons_found++;
                 }
