@@ -370,7 +370,7 @@ namespace PSDrTelemetryWatch
 
             catch (Exception ex)
             {
-                Console.Write((ex.Message));
+                Console.Write(ex.Message);
             }
             return DeviceCollection;
         }
